@@ -1,0 +1,113 @@
+using NLog;
+using System;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace SecureManagement
+{
+  public class ConfManager
+  {
+    public static Logger configLogger = LogManager.GetCurrentClassLogger();
+    public MachineConfig connConfig;
+
+    /// <summary>Constructor</summary>
+    public ConfManager()
+    {
+      this.connConfig = new MachineConfig();
+      ConfManager.configLogger.Trace("Config file is not exist, create new config file!");
+      // An existing file is loaded as is and never rewritten, so fields added later keep their
+      // default values in memory only.
+      if (File.Exists(this.connConfig.ConfigPath))
+        this.ReadXml();
+      else
+        this.WriteXml();
+    }
+
+    public void WriteXml()
+    {
+      try
+      {
+        XmlSerializer xmlSerializer = new XmlSerializer(typeof (MachineConfig));
+        StreamWriter writer = new StreamWriter(this.connConfig.ConfigPath);
+        // The writer is closed only on success; an exception during serialization leaves it open
+        // until collected.
+        xmlSerializer.Serialize(writer, (object) this.connConfig);
+        writer.Close();
+      }
+      catch (Exception ex)
+      {
+        ConfManager.configLogger.Error(ex.ToString() + " : WriteXml");
+      }
+    }
+
+    public void ReadXml()
+    {
+      StreamReader inStream = (StreamReader) null;
+      if (!File.Exists(this.connConfig.ConfigPath))
+        return;
+      try
+      {
+        XmlSerializer xmlSerializer = new XmlSerializer(typeof (MachineConfig));
+        inStream = new StreamReader(this.connConfig.ConfigPath);
+        // DTD processing is prohibited and no resolver is set, so the file cannot pull in external
+        // entities while being read.
+        XmlReader xmlReader = XmlReader.Create(inStream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+        // The deserialized object replaces the defaults entirely; a cast failure leaves null,
+        // which the logging step reports.
+        this.connConfig = xmlSerializer.Deserialize(xmlReader) as MachineConfig;
+        inStream.Close();
+        // Despite its name, this only logs the loaded values and writes nothing.
+        this.createNewConfigFile(this.connConfig);
+      }
+      catch (Exception ex)
+      {
+        // Read failures are logged with the same suffix as write failures and leave the default
+        // settings in place.
+        ConfManager.configLogger.Error(ex.ToString() + " : WriteXml");
+      }
+    }
+
+    private void createNewConfigFile(MachineConfig config)
+    {
+      if (null == config)
+      {
+        ConfManager.configLogger.Error("MachineConfig is Null");
+      }
+      else
+      {
+        string[] strArray = new string[3]
+        {
+          "IpAddr = ",
+          "Port = ",
+          "ReconnectInterval = "
+        };
+        try
+        {
+          string[] strArray1 = new string[3]
+          {
+            config.IpAddr,
+            null,
+            null
+          };
+          int index1 = 1;
+          int port = config.Port;
+          // Slots 1 and 2 line up with the labels in the first array; both arrays must keep the
+          // same order and length.
+          strArray1[index1] = port.ToString();
+          string[] strArray2 = strArray1;
+          int index2 = 2;
+          port = config.ReconnectInterval;
+          strArray2[index2] = port.ToString();
+          string[] strArray3 = strArray1;
+          for (int index3 = 0; index3 < strArray.Length; ++index3)
+            ConfManager.configLogger.Info(string.Format("Config Set => {0}{1}", (object) strArray[index3], (object) strArray3[index3]));
+        }
+        catch (Exception ex)
+        {
+          ConfManager.configLogger.Error(ex.ToString() + " : WriteXml");
+        }
+      }
+    }
+  }
+}

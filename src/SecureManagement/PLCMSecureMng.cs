@@ -2,7 +2,6 @@ using System;
 using PLLib.Communication;
 using PLLib.Devices;
 using NLog;
-using PLLib.Data.XML;
 using System.Runtime.Serialization.Formatters.Binary;
 using Ionic.Zip;
 using PLCMServer.SharedData;

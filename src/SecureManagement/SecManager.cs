@@ -397,7 +397,7 @@ namespace SecureManagement
                 {
                     // The archive sent is the one ArchiveHasher last prepared, not the file name
                     // in the permission response.
-                    SendLastRequest(m_ArchiveHasher.GetArchiveFileInfo().FullName);
+                    SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
                 }
             }
             else
@@ -427,7 +427,7 @@ namespace SecureManagement
                     if (!permission.ArchiveReceived)
                     {
                         logSecMan.Debug("SessionID = " + m_JobFullPath + "; archive was not received. Sending again.");
-                        SendLastRequest(m_ArchiveHasher.GetArchiveFileInfo().FullName);
+                        SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
                     }
                 }
             }
@@ -515,7 +515,7 @@ namespace SecureManagement
                     SendPLCMData();
                     break;
                 case PLCMDataType.ArchiveResponse:
-                    SendLastRequest(m_ArchiveHasher.GetArchiveFileInfo().FullName);
+                    SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
                     break;
                 case PLCMDataType.JobCompleted:
                     SendJobComplete(m_strCurFileLoaded);

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using Devices;
-using CYDEZOServer.SharedData;
+using PLCMServer.SharedData;
 using System.Net;
 using System.Net.Sockets;
 using NLog;
@@ -140,7 +139,7 @@ namespace SecureManagement
             if (m_Connection.IsSocketConnected())
                 m_Connection.Disconnect();
             else
-                m_Connection.Close();
+                m_Connection.CloseConnection();
         }
 
         public void DisposeSrvManager()
@@ -171,7 +170,7 @@ namespace SecureManagement
         }
 
         #region Data Handling
-        public void SendData(byte[] a_data, CYDEZODataType type)
+        public void SendData(byte[] a_data, PLCMDataType type)
         {
             try
             {
@@ -216,10 +215,10 @@ namespace SecureManagement
 
         private void parser_OnRawDataReady(object sender, InputData e)
         {
-            CYDEZODataType rtype;
-            // A null payload is dropped for every type except ACK, which carries no data;
+            PLCMDataType rtype;
+            // A null payload is dropped for every type except ErrorRequest, which carries no data;
             // otherwise the casts below would store null in the shared event args.
-            if (e.RawData == null && e.RawDataType != CYDEZODataType.ACK)
+            if (e.RawData == null && e.RawDataType != PLCMDataType.ErrorRequest)
             {
                 rtype = e.RawDataType;
                 logger.Warn(rtype.ToString() + " => Ignored");
@@ -234,35 +233,35 @@ namespace SecureManagement
                 // set, and handlers that keep the args see them change on the next message.
                 switch (rtype)
                 {
-                    case CYDEZODataType.SrvPermission:
+                    case PLCMDataType.PermissionResponse:
                         m_SrvReader.Permission = (SrvPermission)e.RawData;
-                        m_SrvReader.DataType = CYDEZODataType.SrvPermission;
+                        m_SrvReader.DataType = PLCMDataType.PermissionResponse;
                         OnDataReady(m_SrvReader);
                         break;
-                    case CYDEZODataType.ArchiveConfirmation:
+                    case PLCMDataType.ArchiveConfirm:
                         m_SrvReader.ArchiveConfirm = (ArchiveConfirm)e.RawData;
-                        m_SrvReader.DataType = CYDEZODataType.ArchiveConfirmation;
+                        m_SrvReader.DataType = PLCMDataType.ArchiveConfirm;
                         OnDataReady(m_SrvReader);
                         break;
-                    case CYDEZODataType.JobConfrimation:
+                    case PLCMDataType.JobConfirm:
                         m_SrvReader.JobConfirm = (JobConfirm)e.RawData;
-                        m_SrvReader.DataType = CYDEZODataType.JobConfrimation;
+                        m_SrvReader.DataType = PLCMDataType.JobConfirm;
                         OnDataReady(m_SrvReader);
                         break;
-                    case CYDEZODataType.ClienStateResponse:
+                    case PLCMDataType.ClientStateResponse:
                         m_SrvReader.ClientState = (ClientStateResponse)e.RawData;
-                        m_SrvReader.DataType = CYDEZODataType.ClienStateResponse;
+                        m_SrvReader.DataType = PLCMDataType.ClientStateResponse;
                         OnDataReady(m_SrvReader);
                         break;
-                    case CYDEZODataType.ACK:
-                        m_SrvReader.DataType = CYDEZODataType.ACK;
+                    case PLCMDataType.ErrorRequest:
+                        m_SrvReader.DataType = PLCMDataType.ErrorRequest;
                         OnDataReady(m_SrvReader);
                         break;
                 }
             }
             catch (InvalidCastException ce)
             {
-                logger.Error("Invalid cast from CYDEZODataType to InputData for type " + e.RawDataType.ToString() + " Exception: " + ce.ToString());
+                logger.Error("Invalid cast from PLCMDataType to InputData for type " + e.RawDataType.ToString() + " Exception: " + ce.ToString());
             }
             catch (Exception ex)
             {

@@ -118,6 +118,8 @@ namespace SecureManagement
                     logger.Debug("Exception OnConnectParallelCB waiting for reconnections " + connectInterval + " ms");
                     Thread.Sleep(connectInterval);
 
+                    // The refused socket is not reused: Connect makes a fresh one while inRecovery.
+                    inRecovery = true;
                     Connect();
                     return;                 
                 }

@@ -156,8 +156,8 @@ namespace SecureManagement
 
         private void StartRollCall()
         {
-            m_srvMng.SendData(Serializer.Serialize(GetClientState(DateTime.Now)), PLCMDataType.RollCallRespose);
             m_LastDataRequest = PLCMDataType.RollCallRespose;
+            m_srvMng.SendData(Serializer.Serialize(GetClientState(DateTime.Now)), PLCMDataType.RollCallRespose);
             m_tmCommon.Enabled = true;
             logSecMan.Trace("Roll call timer started.");
         }
@@ -208,9 +208,9 @@ namespace SecureManagement
                 return;
             }
 
-            m_srvMng.SendData(Serializer.Serialize(logCurrPLCMData), PLCMDataType.DataResponse);
-
             m_LastDataRequest = PLCMDataType.DataResponse;
+
+            m_srvMng.SendData(Serializer.Serialize(logCurrPLCMData), PLCMDataType.DataResponse);
         }
 
         private void SendLastRequest(string strLastRequest)
@@ -254,9 +254,9 @@ namespace SecureManagement
                 );
 
             // Отправка диагностическому модулю архива.
-            m_srvMng.SendData(Serializer.Serialize(currData), PLCMDataType.ArchiveResponse);
-
             m_LastDataRequest = PLCMDataType.ArchiveResponse;
+
+            m_srvMng.SendData(Serializer.Serialize(currData), PLCMDataType.ArchiveResponse);
 
             logSecMan.Trace("Archive has been sent. File = " + Path.GetFileName(strLastRequest) + ".");
         }
@@ -265,9 +265,9 @@ namespace SecureManagement
         {
             if (!m_bConnected) return;
 
-            m_srvMng.SendData(Serializer.Serialize(GetClientState(transferTime)), PLCMDataType.RollCallRespose);
-
             m_LastDataRequest = PLCMDataType.RollCallRespose;
+
+            m_srvMng.SendData(Serializer.Serialize(GetClientState(transferTime)), PLCMDataType.RollCallRespose);
         }
 
         private void SendJobComplete(string strLastRequest)
@@ -284,9 +284,9 @@ namespace SecureManagement
 
             logSecMan.Trace("Sending JobComplete Request. SessionID = " + m_JobFullPath + "; Time = " + DateTime.Now + "; File Path = " + strLastRequest);
 
-            m_srvMng.SendData(Serializer.Serialize(currData), PLCMDataType.JobCompleted);
-
             m_LastDataRequest = PLCMDataType.JobCompleted;
+
+            m_srvMng.SendData(Serializer.Serialize(currData), PLCMDataType.JobCompleted);
         }
 
         #endregion

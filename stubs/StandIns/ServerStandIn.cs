@@ -20,8 +20,6 @@ namespace StandIns
         private long m_lastSession;
         private TcpClient m_client;
 
-        /// <summary>Raised for each message that arrives; null data for one it cannot read.</summary>
-        public event Action<PLCMDataType, object> Received;
         public event Action ClientLeft;
 
         public ServerStandIn(int a_port, uint[] a_serials, uint a_rollCallPeriod)
@@ -100,47 +98,37 @@ namespace StandIns
         private void Reply(Stream a_stream, Parser a_parser, PLCMDataType a_type, object a_data)
         {
             Console.WriteLine("server <- " + a_type + (a_data == null ? " (unreadable)" : ""));
-            if (Received != null) Received(a_type, a_data);
-
-            PLCMDataType l_type;
-            var l_answer = Answer(a_data, out l_type);
-            var l_payload = l_answer == null ? new byte[0] : Serializer.Serialize(l_answer);
-            var l_parcel = a_parser.CreateParcel(l_payload, l_type);
+            var l_answer = Answer(a_data);
+            var l_type = l_answer is SrvPermission ? PLCMDataType.PermissionResponse
+                : l_answer is ArchiveConfirm ? PLCMDataType.ArchiveConfirm
+                : l_answer is JobConfirm ? PLCMDataType.JobConfirm
+                : l_answer is ClientStateResponse ? PLCMDataType.ClientStateResponse
+                : PLCMDataType.ErrorRequest;
+            var l_parcel = a_parser.CreateParcel(l_answer == null ? new byte[0] : Serializer.Serialize(l_answer), l_type);
             a_stream.Write(l_parcel, 0, l_parcel.Length);
             Console.WriteLine("server -> " + l_type);
         }
 
-        /// <summary>The answer to one message and its type; a null answer goes without payload.</summary>
-        protected virtual object Answer(object a_data, out PLCMDataType a_type)
+        /// <summary>The answer to one message; null, an ErrorRequest without payload.</summary>
+        protected virtual object Answer(object a_data)
         {
             var l_state = a_data as ClientState;
             if (l_state != null)
-            {
-                a_type = PLCMDataType.ClientStateResponse;
                 return m_serials.Contains(l_state.Serial)
                     ? new ClientStateResponse { Serial = l_state.Serial, UpdFreq = m_rollCallPeriod }
                     : new ClientStateResponse { Serial = 0, UpdFreq = uint.MaxValue };
-            }
             var l_request = a_data as PLCMData;
             if (l_request != null)
-            {
-                a_type = PLCMDataType.PermissionResponse;
                 return Permission(l_request);
-            }
             var l_archive = a_data as GcodeArchive;
             if (l_archive != null)
-            {
-                a_type = PLCMDataType.ArchiveConfirm;
                 return new ArchiveConfirm { Serial = l_archive.Serial, SessionID = l_archive.SessionID, ArchiveReceived = l_archive.Archive != null };
-            }
             var l_job = a_data as JobCompleted;
             if (l_job != null)
             {
                 Console.WriteLine("server: session " + l_job.SessionID + " ended at line " + l_job.CurrLine);
-                a_type = PLCMDataType.JobConfirm;
                 return new JobConfirm { Serial = l_job.Serial, SessionID = l_job.SessionID, StatusReceived = true };
             }
-            a_type = PLCMDataType.ErrorRequest;
             return null;
         }
 

@@ -29,11 +29,8 @@ namespace SecureManagement
       try
       {
         XmlSerializer xmlSerializer = new XmlSerializer(typeof (MachineConfig));
-        StreamWriter writer = new StreamWriter(this.connConfig.ConfigPath);
-        // The writer is closed only on success; an exception during serialization leaves it open
-        // until collected.
-        xmlSerializer.Serialize(writer, (object) this.connConfig);
-        writer.Close();
+        using (StreamWriter writer = new StreamWriter(this.connConfig.ConfigPath))
+          xmlSerializer.Serialize(writer, (object) this.connConfig);
       }
       catch (Exception ex)
       {
@@ -65,6 +62,11 @@ namespace SecureManagement
         // Read failures are logged with the same suffix as write failures and leave the default
         // settings in place.
         ConfManager.configLogger.Error(ex.ToString() + " : WriteXml");
+      }
+      finally
+      {
+        if (inStream != null)
+          inStream.Close();
       }
     }
 

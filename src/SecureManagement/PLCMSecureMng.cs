@@ -20,12 +20,12 @@ namespace SecureManagement
         public byte[] GetOneTimeCode(PLLib.Devices.DevDescr a_dev)
         {
             byte[] onetimecode = null;
-            device = a_dev as PLLib.Devices.IPDevDescr;
             try 
             {
             
                 lock (cs)
                 {
+                    device = a_dev as PLLib.Devices.IPDevDescr;
 
                     if (commudp.open(device.Address.ToString(), 5002))
                     {
@@ -100,7 +100,10 @@ namespace SecureManagement
 
         public void Disconnect() 
         {
-            if (commudp.connected) commudp.close();
+            lock (cs)
+            {
+                if (commudp.connected) commudp.close();
+            }
         }
     }
 

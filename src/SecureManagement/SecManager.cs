@@ -87,9 +87,8 @@ namespace SecureManagement
                 // Stopping the timer
                 if (m_tmCommon != null)
                 {
-                    // The handler is removed but the timer is neither stopped nor disposed, so it
-                    // keeps ticking with nothing attached.
                     m_tmCommon.Elapsed -= tmData_Elapsed;
+                    m_tmCommon.Dispose();
                 }
 
                 if (m_PLCMMng != null)

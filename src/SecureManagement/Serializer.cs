@@ -51,6 +51,7 @@ namespace SecureManagement
                 return null;
             }
             BinaryFormatter binFormatter = new BinaryFormatter();
+            binFormatter.Binder = new OwnTypesBinder();
              try
              {
                  using (MemoryStream memStream = new MemoryStream(binaryData))
@@ -70,6 +71,19 @@ namespace SecureManagement
              }
         }
 
-        
+        /// <summary>
+        /// Resolves only this library's own types, so the bytes of a peer can build no other object.
+        /// </summary>
+        private class OwnTypesBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var ownAssembly = typeof(Serializer).Assembly;
+                Type type = new System.Reflection.AssemblyName(assemblyName).Name == ownAssembly.GetName().Name ? ownAssembly.GetType(typeName) : null;
+                if (type == null)
+                    throw new SerializationException("Type not allowed: " + typeName + ", " + assemblyName);
+                return type;
+            }
+        }
     }
 }

@@ -118,8 +118,9 @@ namespace SecureManagement
                     logger.Debug("Exception OnConnectParallelCB waiting for reconnections " + connectInterval + " ms");
                     Thread.Sleep(connectInterval);
 
-                    // The refused socket is not reused: Connect makes a fresh one while inRecovery.
+                    // The refused socket is closed, not reused: Connect makes a fresh one while inRecovery.
                     inRecovery = true;
+                    client.Close();
                     Connect();
                     return;                 
                 }
@@ -153,8 +154,12 @@ namespace SecureManagement
 
         public void Send(byte[] data)
         {
-            if (this.socket != null && this.IsSocketConnected() == false)
+            if (this.IsSocketConnected() == false)
+            {
                 Connect();
+                // Connect only starts the attempt: wait for it, so the data is not sent on an unconnected socket.
+                SpinWait.SpinUntil(this.IsSocketConnected, connectInterval);
+            }
 
             // Begin sending the data to the remote device.
             logger.Trace("Sending packet : " + data.Length + " bytes");

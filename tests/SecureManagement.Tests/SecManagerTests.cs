@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -42,6 +44,24 @@ namespace SecureManagement.Tests
 
             StartServer();
             Next(Statuses, a_status => a_status == MachineStatus.Connected);
+        }
+
+        [Fact]
+        public void DataSentAfterTheServerDroppedTheConnectionGoesOutOnceItIsBack()
+        {
+            StartServer();
+            var l_statuses = new BlockingCollection<ConnectionStatus>();
+            var l_srvMng = new SrvSecureMng();
+            l_srvMng.OnConnStatusChanged += l_statuses.Add;
+            l_srvMng.CreateAndConnect();
+            Next(l_statuses, a_status => a_status == ConnectionStatus.Connected);
+            Server.Stop();
+            Next(l_statuses, a_status => a_status == ConnectionStatus.DisconnectedByServer);
+
+            StartServer();
+            l_srvMng.SendData(Serializer.Serialize(new ClientState(Serial, 0, 0, DevJobs.NoJob, DateTime.Now)), PLCMDataType.RollCallRespose);
+            Assert.Equal(Serial, Next<ClientState>(Server.Got).Serial);
+            l_srvMng.DisposeSrvManager();
         }
 
         // Job 3: ask permission to run a program.

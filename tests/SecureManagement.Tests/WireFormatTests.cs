@@ -44,6 +44,9 @@ namespace SecureManagement.Tests
             var l_garbage = Parse(new byte[] { (byte)PLCMDataType.JobConfirm, 1, 2, 3 });
             Assert.Equal(PLCMDataType.JobConfirm, l_garbage.RawDataType);
             Assert.Null(l_garbage.RawData);
+
+            // Only the library's own types are read out of a payload.
+            Assert.Null(Parse(new[] { (byte)PLCMDataType.JobConfirm }.Concat(Serializer.Serialize(new System.Collections.ArrayList { 1 })).ToArray()).RawData);
         }
     }
 }

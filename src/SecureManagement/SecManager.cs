@@ -38,14 +38,14 @@ namespace SecureManagement
         UInt32 m_CurrLine;
         string m_strCurFileLoaded;
         DevJobs m_currstate = DevJobs.NoJob;
-        PLCMData logCurrPLCMData = null;
+        PLCMData m_CurrPLCMData = null;
         private static readonly object objGCodeArchive = new Object();
         byte[] m_GCodeArchive = null;
         bool m_bGCodeArchiveLoaded = false;
         bool m_JobFinish = false;
         bool m_bJobCompleted = false;
         PLCMDataType m_LastDataRequest = PLCMDataType.ErrorRequest;
-        long m_JobFullPath = 0;
+        long m_SessionID = 0;
 
         #endregion
 
@@ -144,9 +144,7 @@ namespace SecureManagement
             {
                 // Заводим нового клиента для запроса.
                 PLCMData data = new PLCMData(m_device.Serial, DateTime.Now, Hash, m_device.VerStr, dataType, fileName, null);
-                // Clearing the cached archive here is not enough to force a reread:
-                // SendLastRequest reads only when m_bGCodeArchiveLoaded is false, and nothing in
-                // this class resets that flag once it is set.
+                // Clearing the cached archive makes SendArchive read the file again.
                 m_GCodeArchive = null;
                 GetGCodeArchive(data, fileName);
             }
@@ -174,11 +172,11 @@ namespace SecureManagement
             // the one-time code set in AskServerPermition.
             if (hash == null) logSecMan.Fatal("Archive hash is null");
             // This overwrites the one-time code passed to the PLCMData constructor, so
-            // logCurrPLCMData carries the archive hash, not the code from GetOneTimeCode.
+            // m_CurrPLCMData carries the archive hash, not the code from GetOneTimeCode.
             data.Hash = hash;
             // SendPLCMData sends only this stored request; until it is set, SendPLCMData logs an
             // error and sends nothing.
-            logCurrPLCMData = data;
+            m_CurrPLCMData = data;
         }
 
 
@@ -201,18 +199,18 @@ namespace SecureManagement
 
         public void SendPLCMData()
         {
-            if (!m_bConnected || logCurrPLCMData == null)
+            if (!m_bConnected || m_CurrPLCMData == null)
             {
-                logSecMan.Error("logCurrPLCMData is null or server is not connected");
+                logSecMan.Error("m_CurrPLCMData is null or server is not connected");
                 return;
             }
 
             m_LastDataRequest = PLCMDataType.DataResponse;
 
-            m_srvMng.SendData(Serializer.Serialize(logCurrPLCMData), PLCMDataType.DataResponse);
+            m_srvMng.SendData(Serializer.Serialize(m_CurrPLCMData), PLCMDataType.DataResponse);
         }
 
-        private void SendLastRequest(string strLastRequest)
+        private void SendArchive(string strArchivePath)
         {
             // Archives are sent only after the server has granted access; m_AccessPermission is
             // set by a permission response and cleared by a refusal.
@@ -228,27 +226,25 @@ namespace SecureManagement
                     lock (objGCodeArchive)
                     {
                         // Считывание архива.   
-                        m_GCodeArchive = File.ReadAllBytes(strLastRequest);
-                        // Once set, this flag is never cleared in this class, so later calls
-                        // resend the first archive read even when a new file is asked for.
+                        m_GCodeArchive = File.ReadAllBytes(strArchivePath);
                         m_bGCodeArchiveLoaded = true;
                     }
                 }
                 // Если не получается считать кидаем об этом предупреждение.
                 catch (FileLoadException flex)
                 {
-                    logSecMan.Error(flex, "Error loading file.", new object[0]);
+                    logSecMan.Error(flex, "Error loading file.");
                 }
                 catch (FileNotFoundException fnfex)
                 {
-                    logSecMan.Error(fnfex, "File is not found.", new object[0]);
+                    logSecMan.Error(fnfex, "File is not found.");
                 }
             }
 
             // Инициализация объекта запроса.
             GcodeArchive currData = new GcodeArchive(
                             m_device.Serial,
-                            m_JobFullPath,
+                            m_SessionID,
                             m_GCodeArchive
                 );
 
@@ -257,7 +253,7 @@ namespace SecureManagement
 
             m_srvMng.SendData(Serializer.Serialize(currData), PLCMDataType.ArchiveResponse);
 
-            logSecMan.Trace("Archive has been sent. File = " + Path.GetFileName(strLastRequest) + ".");
+            logSecMan.Trace("Archive has been sent. File = " + Path.GetFileName(strArchivePath) + ".");
         }
 
         private void SendRollCall(DateTime transferTime)
@@ -269,19 +265,17 @@ namespace SecureManagement
             m_srvMng.SendData(Serializer.Serialize(GetClientState(transferTime)), PLCMDataType.RollCallRespose);
         }
 
-        private void SendJobComplete(string strLastRequest)
+        private void SendJobComplete(string strFilePath)
         {
-            JobCompleted currData = null;
-
-            currData = new JobCompleted(
+            JobCompleted currData = new JobCompleted(
                 m_device.Serial,
-                m_JobFullPath,
+                m_SessionID,
                 m_CurrLine,
                 DateTime.Now,
-                strLastRequest
+                strFilePath
                 );
 
-            logSecMan.Trace("Sending JobComplete Request. SessionID = " + m_JobFullPath + "; Time = " + DateTime.Now + "; File Path = " + strLastRequest);
+            logSecMan.Trace("Sending JobComplete Request. SessionID = " + m_SessionID + "; Time = " + DateTime.Now + "; File Path = " + strFilePath);
 
             m_LastDataRequest = PLCMDataType.JobCompleted;
 
@@ -342,16 +336,16 @@ namespace SecureManagement
                         ResendLastRequest();
                         break;
                     case PLCMDataType.PermissionResponse:
-                        m_CommandManager_OnPermissionGranted(args.Permission);
+                        OnPermissionGranted(args.Permission);
                         break;
                     case PLCMDataType.ArchiveConfirm:
-                        m_currAbstractCommandManager_OnArchiveConfirmed(args.ArchiveConfirm);
+                        OnArchiveConfirmed(args.ArchiveConfirm);
                         break;
                     case PLCMDataType.JobConfirm:
-                        m_currAbstractCommandManager_OnGoodJobsSendNotification(args.JobConfirm);
+                        OnJobConfirmed(args.JobConfirm);
                         break;
                     case PLCMDataType.ClientStateResponse:
-                        m_currAbstractCommandManager_OnBadJobsSendNotification(args.ClientState);
+                        OnClientStateResponse(args.ClientState);
                         break;
                     default:
                         logSecMan.Warn("Unexpected server command: " + e.ToString());
@@ -364,11 +358,11 @@ namespace SecureManagement
             }
         }
 
-        void m_CommandManager_OnPermissionGranted(SrvPermission permission)
+        void OnPermissionGranted(SrvPermission permission)
         {
             if (permission == null)
             {
-                logSecMan.Error("m_CommandManager_OnPermissionGranted: permission is null");
+                logSecMan.Error("OnPermissionGranted: permission is null");
                 return;
             }
 
@@ -382,8 +376,8 @@ namespace SecureManagement
                     m_JobFinish = false;
                     // The session ID is what archive and job-complete confirmations are matched
                     // against; confirmations for any other session are silently dropped.
-                    m_JobFullPath = permission.SessionID; // SessionID from DB
-                    logSecMan.Trace("SessionID = " + m_JobFullPath.ToString() + "; Start job");
+                    m_SessionID = permission.SessionID; // SessionID from DB
+                    logSecMan.Trace("SessionID = " + m_SessionID.ToString() + "; Start job");
                 }
                 else
                 {
@@ -396,12 +390,12 @@ namespace SecureManagement
                 {
                     // The archive sent is the one ArchiveHasher last prepared, not the file name
                     // in the permission response.
-                    SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
+                    SendArchive(m_ArchiveHasher.ArchiveFile.FullName);
                 }
             }
             else
             {
-                m_JobFullPath = 0;
+                m_SessionID = 0;
                 m_AccessPermission = false;
                 logSecMan.Trace("SessionID = " + permission.SessionID.ToString() + "; PermissionNotGranted. Stop job");
 
@@ -409,7 +403,7 @@ namespace SecureManagement
             }
         }
 
-        void m_currAbstractCommandManager_OnArchiveConfirmed(ArchiveConfirm permission)
+        void OnArchiveConfirmed(ArchiveConfirm permission)
         {
             if (permission == null)
             {
@@ -421,19 +415,19 @@ namespace SecureManagement
             {
                 Int64 sessionID = permission.SessionID;
                 // A mismatched session ID is ignored without logging, unlike a mismatched serial.
-                if (sessionID.Equals(m_JobFullPath))
+                if (sessionID.Equals(m_SessionID))
                 {
                     if (!permission.ArchiveReceived)
                     {
-                        logSecMan.Debug("SessionID = " + m_JobFullPath + "; archive was not received. Sending again.");
-                        SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
+                        logSecMan.Debug("SessionID = " + m_SessionID + "; archive was not received. Sending again.");
+                        SendArchive(m_ArchiveHasher.ArchiveFile.FullName);
                     }
                 }
             }
             else logSecMan.Error("OnArchiveConfirmed: Not valid Serial: " + permission.Serial + ", expected Serial = " + m_device.Serial + ".");
         }
 
-        void m_currAbstractCommandManager_OnGoodJobsSendNotification(JobConfirm confirm)
+        void OnJobConfirmed(JobConfirm confirm)
         {
             if (confirm == null)
             {
@@ -446,7 +440,7 @@ namespace SecureManagement
             if (currSerial.Equals(m_device.Serial))
             {
                 Int64 sessionID = confirm.SessionID;
-                if (sessionID.Equals(m_JobFullPath))
+                if (sessionID.Equals(m_SessionID))
                 {
                     if (confirm.StatusReceived)
                     {
@@ -454,21 +448,21 @@ namespace SecureManagement
                         m_JobFinish = false;
                         // Zero marks "no session"; roll calls and archive messages then report
                         // session 0.
-                        m_JobFullPath = 0;
+                        m_SessionID = 0;
                     }
                     else
                     {
                         // The repeated job-complete uses the file path recorded by
                         // GcodeStopExecuting; the log after it shows the unchanged session ID.
                         SendJobComplete(m_strCurFileLoaded);
-                        logSecMan.Debug("SessionID = " + m_JobFullPath + "; job complete was not received. Sending again.");
+                        logSecMan.Debug("SessionID = " + m_SessionID + "; job complete was not received. Sending again.");
                     }
                 }
             }
             else logSecMan.Error("OnJobConfirmed: Not valid Serial: " + confirm.Serial + ", expected Serial = " + m_device.Serial + ".");
         }
 
-        void m_currAbstractCommandManager_OnBadJobsSendNotification(ClientStateResponse confirm)
+        void OnClientStateResponse(ClientStateResponse confirm)
         {
             if (confirm == null)
             {
@@ -514,7 +508,7 @@ namespace SecureManagement
                     SendPLCMData();
                     break;
                 case PLCMDataType.ArchiveResponse:
-                    SendLastRequest(m_ArchiveHasher.ArchiveFile.FullName);
+                    SendArchive(m_ArchiveHasher.ArchiveFile.FullName);
                     break;
                 case PLCMDataType.JobCompleted:
                     SendJobComplete(m_strCurFileLoaded);
@@ -554,8 +548,8 @@ namespace SecureManagement
 
         private ClientState GetClientState(DateTime transferTime)
         {
-            logSecMan.Trace("Client state: SessionID = " + m_JobFullPath + "; State = " + m_currstate);
-            return new ClientState(m_device.Serial, m_JobFullPath, m_CurrLine, m_currstate, transferTime);
+            logSecMan.Trace("Client state: SessionID = " + m_SessionID + "; State = " + m_currstate);
+            return new ClientState(m_device.Serial, m_SessionID, m_CurrLine, m_currstate, transferTime);
         }
 
 

@@ -4,7 +4,7 @@ namespace Buffering
 {
     /// <summary>
     /// Receive state of one socket: the bytes of the last read, and the message put together from
-    /// them, whose length is Offset once its 4-byte prefix is read (IsReady).
+    /// them, whose length is MessageLength once its 4-byte prefix is read (IsReady).
     /// </summary>
     internal class BufferedWriter
     {
@@ -12,7 +12,7 @@ namespace Buffering
         public byte[] Buffer { get; private set; }
         public MemoryStream Stream { get; private set; }
         public bool IsReady { get; set; }
-        public int Offset { get; set; }
+        public int MessageLength { get; set; }
 
         public BufferedWriter()
         {

@@ -39,7 +39,7 @@ namespace SecureManagement
         private bool isDisposing;
         private Parser parser;
 
-        public bool IsActive
+        public bool IsDisposing
         {
             get { return isDisposing; }
             set { isDisposing = value; }
@@ -132,14 +132,14 @@ namespace SecureManagement
                 if (this.IsSocketConnected() && inRecovery == false)
                 {
                     NotifyStatus(ConnectionStatus.Connected);
-                    logger.Debug("Client connected to " + IPAddress.Parse(((IPEndPoint)client.RemoteEndPoint).Address.ToString()) + ":" + ((IPEndPoint)client.RemoteEndPoint).Port.ToString() + ".");
+                    logger.Debug("Client connected to " + ((IPEndPoint)client.RemoteEndPoint).Address + ":" + ((IPEndPoint)client.RemoteEndPoint).Port.ToString() + ".");
 
                     StartReceive();
                 }
             }
             catch (System.Net.Sockets.SocketException se)
             {
-                if (se.ErrorCode == 10056)
+                if (se.SocketErrorCode == SocketError.IsConnected)
                     CloseConnection();
 
                 logger.Debug("Socket exception " + se.Message);
@@ -197,7 +197,7 @@ namespace SecureManagement
             }
             catch (SocketException ex)
             {
-                if (ex.ErrorCode == 10054)
+                if (ex.SocketErrorCode == SocketError.ConnectionReset)
                     CloseConnection();
                 logger.Debug("Port: " + ex.Message + " - socket error");
             }
@@ -216,14 +216,14 @@ namespace SecureManagement
             {
                 BufferedWriter state = new BufferedWriter();
                 state.Context = socket;
-                AsyncCallback awriteCallback = new AsyncCallback(OnReceived);
+                AsyncCallback receiveCallback = new AsyncCallback(OnReceived);
                 socket.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None,
-                    awriteCallback, state);
+                    receiveCallback, state);
 
             }
             catch (SocketException ex)
             {
-                if (ex.ErrorCode == 10054)
+                if (ex.SocketErrorCode == SocketError.ConnectionReset)
                     CloseConnection();
                 logger.Debug("Port: " + ex.Message + " - socket error");
             }
@@ -296,10 +296,10 @@ namespace SecureManagement
 
                         if (state.Stream.Length == 4)
                         {
-                            state.Offset = BitConverter.ToInt32(state.Stream.GetBuffer(), 0);
-                            if (state.Offset < 0)
+                            state.MessageLength = BitConverter.ToInt32(state.Stream.GetBuffer(), 0);
+                            if (state.MessageLength < 0)
                             {
-                                logger.Debug("Invalid message length " + state.Offset);
+                                logger.Debug("Invalid message length " + state.MessageLength);
                                 CloseConnection();
                                 return;
                             }
@@ -316,12 +316,12 @@ namespace SecureManagement
                         }
                     }
 
-                    if (state.Stream.Length + bytesRead >= state.Offset)
+                    if (state.Stream.Length + bytesRead >= state.MessageLength)
                     {
-                        moreToRead = state.Offset - (int)state.Stream.Length;
+                        moreToRead = state.MessageLength - (int)state.Stream.Length;
                         state.Stream.Write(state.Buffer, index, moreToRead);
 
-                        logger.Trace("All Bytes Received" + state.Offset);
+                        logger.Trace("All Bytes Received" + state.MessageLength);
 
                         lock (parser)
                         {
@@ -332,7 +332,7 @@ namespace SecureManagement
                         state.Stream.Position = 0;
                         state.Stream.SetLength(0);
                         state.IsReady = false;
-                        state.Offset = 0;
+                        state.MessageLength = 0;
                         if (bytesRead == 0)
                         {
                             handler.BeginReceive(state.Buffer, 0, state.Buffer.Length, SocketFlags.None, new AsyncCallback(OnReceived), state);
@@ -350,7 +350,7 @@ namespace SecureManagement
 
             catch (SocketException ex)
             {
-                if (ex.ErrorCode == 10054)
+                if (ex.SocketErrorCode == SocketError.ConnectionReset)
                     CloseConnection();
 
                 logger.Debug("Port: " + ex.Message + " - receive failed");

@@ -44,13 +44,13 @@ namespace SecureManagement
             {
                 m_SrvReader = new ServerMessageEventArgs();
                 m_Parser.OnRawDataReady += new EventHandler<InputData>(parser_OnRawDataReady);
-                m_Connection.StatusChanged += new SocketClient.ConnectionStatusHandler(m_connCallback);
+                m_Connection.StatusChanged += new SocketClient.ConnectionStatusHandler(m_Connection_StatusChanged);
             }
             else
                 m_Parser = null;
         }
 
-        private void m_connCallback(ConnectionStatus status)
+        private void m_Connection_StatusChanged(ConnectionStatus status)
         {
             if (status == ConnectionStatus.Connected)
                 m_connecting = false;
@@ -60,10 +60,9 @@ namespace SecureManagement
 
         /// <summary>
         /// Reads host, port and reconnect interval from ConfManager; returns false on any invalid
-        /// value or exception, leaving m_Connection null. The parameter shadows the field, so the
-        /// parser passed in is the one handed to SocketClient.
+        /// value or exception, leaving m_Connection null.
         /// </summary>
-        private bool initConnection(Parser m_Parser)
+        private bool initConnection(Parser a_parser)
         { 
             ConfManager conf = new ConfManager();
             try
@@ -88,7 +87,7 @@ namespace SecureManagement
                     return false;
                 }
                 m_port = port;
-                m_Connection = new SocketClient(m_ip,m_port,m_reconnectInt,m_Parser);
+                m_Connection = new SocketClient(m_ip,m_port,m_reconnectInt,a_parser);
                 return true;
             }
             catch (Exception)
@@ -124,7 +123,7 @@ namespace SecureManagement
             if (m_Connection.IsSocketConnected())
                 return;
             // m_connecting blocks repeated Connect calls while an attempt is pending; only the
-            // Connected status in m_connCallback clears it, so a failed attempt keeps later calls
+            // Connected status in m_Connection_StatusChanged clears it, so a failed attempt keeps later calls
             // from starting a new one.
             if (!m_connecting)
             {
@@ -154,11 +153,11 @@ namespace SecureManagement
 
                 if (m_Connection != null)
                 {
-                    m_Connection.StatusChanged -= new SocketClient.ConnectionStatusHandler(m_connCallback);
-                    // IsActive is set before Disconnect so the socket client handles this close
-                    // with the active flag on; the handler is removed first so no status event
+                    m_Connection.StatusChanged -= new SocketClient.ConnectionStatusHandler(m_Connection_StatusChanged);
+                    // IsDisposing is set before Disconnect so the socket client handles this close
+                    // as a teardown; the handler is removed first so no status event
                     // reaches the application during teardown.
-                    m_Connection.IsActive = true;
+                    m_Connection.IsDisposing = true;
                     Disconnect();
                     m_Connection = null;
                 }
@@ -215,23 +214,20 @@ namespace SecureManagement
 
         private void parser_OnRawDataReady(object sender, InputData e)
         {
-            PLCMDataType rtype;
             // A null payload is dropped for every type except ErrorRequest, which carries no data;
             // otherwise the casts below would store null in the shared event args.
             if (e.RawData == null && e.RawDataType != PLCMDataType.ErrorRequest)
             {
-                rtype = e.RawDataType;
-                logger.Warn(rtype.ToString() + " => Ignored");
+                logger.Warn(e.RawDataType.ToString() + " => Ignored");
                 return;
             }
 
             try
             {
-                rtype = e.RawDataType;
                 // One ServerMessageEventArgs instance is reused for every message, so only
                 // DataType and the member set here are current; fields from earlier messages stay
                 // set, and handlers that keep the args see them change on the next message.
-                switch (rtype)
+                switch (e.RawDataType)
                 {
                     case PLCMDataType.PermissionResponse:
                         m_SrvReader.Permission = (SrvPermission)e.RawData;

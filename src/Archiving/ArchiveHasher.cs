@@ -30,9 +30,9 @@ namespace Archiving
                 tempDirectory.Create();
             }
         }
-        private FileInfo CreateArchive(string e)
+        private FileInfo CreateArchive(string filePath)
         {
-            var fileInfo = new FileInfo(e);
+            var fileInfo = new FileInfo(filePath);
             try
             {
                 using (var zipFile = new ZipFile(Encoding.GetEncoding(Comments.string_438)))
@@ -41,8 +41,8 @@ namespace Archiving
                     // its source folders.
                     zipFile.AddFile(fileInfo.FullName, "").CompressionLevel = CompressionLevel.Default;
                     zipFile.Comment = string.Format(Comments.string_440, Dns.GetHostName());
-                    var text = Path.Combine(tempDirectory.FullName, Path.GetFileNameWithoutExtension(fileInfo.FullName) + Comments.string_439);
-                    zipFile.Save(text);
+                    var archivePath = Path.Combine(tempDirectory.FullName, Path.GetFileNameWithoutExtension(fileInfo.FullName) + Comments.string_439);
+                    zipFile.Save(archivePath);
                     // The saved path is read back through zipFile.Name, so ArchiveFile reflects
                     // where Save actually wrote.
                     archiveFile = new FileInfo(zipFile.Name);
@@ -62,33 +62,33 @@ namespace Archiving
                 throw ex2;
             }
         }
-        public byte[] ComputeMd5(FileInfo e)
+        public byte[] ComputeMd5(FileInfo file)
         {
-            using (var fileStream = File.OpenRead(e.FullName))
+            using (var fileStream = File.OpenRead(file.FullName))
             {
-                using (var mD = MD5.Create())
+                using (var md5 = MD5.Create())
                 {
-                    var array = mD.ComputeHash(fileStream);
-                    if (array != null)
+                    var hash = md5.ComputeHash(fileStream);
+                    if (hash != null)
                     {
                         Log.Trace(Comments.string_445);
-                        return array;
+                        return hash;
                     }
                 }
             }
             Log.Error(Comments.string_446);
             return null;
         }
-        public byte[] ComputeArchiveHash(string e)
+        public byte[] ComputeArchiveHash(string filePath)
         {
             try
             {
-                var a_t = new Task<FileInfo>(() => CreateArchive(e));
+                var archiveTask = new Task<FileInfo>(() => CreateArchive(filePath));
                 // HashArchive reads the antecedent's Result, so a fault or exception in
                 // CreateArchive resurfaces here and again through task.Result as an
                 // AggregateException.
-                var task = a_t.ContinueWith<byte[]>(HashArchive);
-                a_t.Start();
+                var task = archiveTask.ContinueWith<byte[]>(HashArchive);
+                archiveTask.Start();
                 // Blocks the caller until both the archive and the hash are done; the background
                 // task only moves the work off this thread, not the wait.
                 return task.Result;
@@ -109,7 +109,7 @@ namespace Archiving
                 throw ex3;
             }
         }
-        protected virtual void Dispose(bool e)
+        protected virtual void Dispose(bool disposing)
         {
             if (!disposed)
             {
@@ -127,11 +127,11 @@ namespace Archiving
             Dispose(true);
             GC.SuppressFinalize(this);
         }
-        private byte[] HashArchive(Task<FileInfo> e)
+        private byte[] HashArchive(Task<FileInfo> archiveTask)
         {
-            // If CreateArchive caught a ZipException it returned null, and e.Result is then null
-            // here, so ComputeMd5 fails on e.FullName.
-            return ComputeMd5(e.Result);
+            // If CreateArchive caught a ZipException it returned null, and archiveTask.Result is
+            // then null here, so ComputeMd5 fails on file.FullName.
+            return ComputeMd5(archiveTask.Result);
         }
     }
 }

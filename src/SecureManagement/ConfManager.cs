@@ -30,7 +30,7 @@ namespace SecureManagement
       {
         XmlSerializer xmlSerializer = new XmlSerializer(typeof (MachineConfig));
         using (StreamWriter writer = new StreamWriter(this.connConfig.ConfigPath))
-          xmlSerializer.Serialize(writer, (object) this.connConfig);
+          xmlSerializer.Serialize(writer, this.connConfig);
       }
       catch (Exception ex)
       {
@@ -40,7 +40,7 @@ namespace SecureManagement
 
     public void ReadXml()
     {
-      StreamReader inStream = (StreamReader) null;
+      StreamReader inStream = null;
       if (!File.Exists(this.connConfig.ConfigPath))
         return;
       try
@@ -54,8 +54,7 @@ namespace SecureManagement
         // which the logging step reports.
         this.connConfig = xmlSerializer.Deserialize(xmlReader) as MachineConfig;
         inStream.Close();
-        // Despite its name, this only logs the loaded values and writes nothing.
-        this.createNewConfigFile(this.connConfig);
+        this.logConfigValues(this.connConfig);
       }
       catch (Exception ex)
       {
@@ -70,7 +69,7 @@ namespace SecureManagement
       }
     }
 
-    private void createNewConfigFile(MachineConfig config)
+    private void logConfigValues(MachineConfig config)
     {
       if (null == config)
       {
@@ -78,7 +77,7 @@ namespace SecureManagement
       }
       else
       {
-        string[] strArray = new string[3]
+        string[] labels = new string[3]
         {
           "IpAddr = ",
           "Port = ",
@@ -86,24 +85,15 @@ namespace SecureManagement
         };
         try
         {
-          string[] strArray1 = new string[3]
+          // The values line up with the labels; both arrays must keep the same order and length.
+          string[] values = new string[3]
           {
             config.IpAddr,
-            null,
-            null
+            config.Port.ToString(),
+            config.ReconnectInterval.ToString()
           };
-          int index1 = 1;
-          int port = config.Port;
-          // Slots 1 and 2 line up with the labels in the first array; both arrays must keep the
-          // same order and length.
-          strArray1[index1] = port.ToString();
-          string[] strArray2 = strArray1;
-          int index2 = 2;
-          port = config.ReconnectInterval;
-          strArray2[index2] = port.ToString();
-          string[] strArray3 = strArray1;
-          for (int index3 = 0; index3 < strArray.Length; ++index3)
-            ConfManager.configLogger.Info(string.Format("Config Set => {0}{1}", (object) strArray[index3], (object) strArray3[index3]));
+          for (int index = 0; index < labels.Length; ++index)
+            ConfManager.configLogger.Info(string.Format("Config Set => {0}{1}", labels[index], values[index]));
         }
         catch (Exception ex)
         {

@@ -29,7 +29,7 @@ namespace SecureManagement
 
                     if (commudp.open(device.Address.ToString(), 5002))
                     {
-                        onetimecode = (byte[]) commudp.send_and_read(getOneTimeCodeCmdBytes);//UDP
+                        onetimecode = commudp.send_and_read(getOneTimeCodeCmdBytes);//UDP
                         if (onetimecode != null)
                         {
                             if (onetimecode.Length == 32)

@@ -12,38 +12,37 @@ namespace ServerNotifications
     {
         private PLCMDataType dataType;
         /// <summary>
-        /// Payloads are stored as object and cast on read; a property whose payload was never set
-        /// returns null.
+        /// A property whose payload was never set returns null.
         /// </summary>
-        private object permission;
+        private SrvPermission permission;
 
         public SrvPermission Permission
         {
-            get { return (SrvPermission)this.permission; }
+            get { return this.permission; }
             set { this.permission = value; }
         }
 
-        private object archiveConfirm;
+        private ArchiveConfirm archiveConfirm;
 
         public ArchiveConfirm ArchiveConfirm
         {
-            get { return (ArchiveConfirm)this.archiveConfirm; }
+            get { return this.archiveConfirm; }
             set { this.archiveConfirm = value; }
         }
 
-        private object jobConfirm;
+        private JobConfirm jobConfirm;
 
         public JobConfirm JobConfirm
         {
-            get { return (JobConfirm)this.jobConfirm; }
+            get { return this.jobConfirm; }
             set { this.jobConfirm = value; }
         }
 
-        private object clientState;
+        private ClientStateResponse clientState;
 
         public ClientStateResponse ClientState
         {
-            get { return (ClientStateResponse)this.clientState; }
+            get { return this.clientState; }
             set { this.clientState = value; }
         }
 

@@ -13,7 +13,7 @@ namespace SecureManagement.Tests
 {
     public class SecManagerTests : Peers
     {
-        // Job 2: register the device and keep in touch.
+        // Register the device and keep in touch.
         [Fact]
         public void RegistrationConnectsAndSendsARollCall()
         {
@@ -64,7 +64,7 @@ namespace SecureManagement.Tests
             l_srvMng.DisposeSrvManager();
         }
 
-        // Job 3: ask permission to run a program.
+        // Ask permission to run a program.
         [Fact]
         public void GrantedProgramSendsTheCodeToTheControllerAndTheArchiveToTheServer()
         {
@@ -104,7 +104,7 @@ namespace SecureManagement.Tests
             Next<GcodeArchive>(Server.Got);
         }
 
-        // Job 4: report the machine's state.
+        // Report the machine's state.
         [Fact]
         public void RollCallsCarryTheReportedLineAndState()
         {
@@ -116,7 +116,7 @@ namespace SecureManagement.Tests
             Next<ClientState>(Server.Got, a_state => a_state.CurrLine == 6 && a_state.State == DevJobs.NoJob);
         }
 
-        // Job 5: report the job's end.
+        // Report the job's end.
         [Fact]
         public void JobEndCarriesTheSessionAndIsSentAgainWhenNotReceived()
         {
@@ -150,7 +150,7 @@ namespace SecureManagement.Tests
                 Assert.IsType<JobCompleted>(Next(Server.Got, a_data => true));
         }
 
-        // Job 6: MDI command.
+        // MDI command.
         [Fact]
         public void MdiCommandIsSentOnlyWithADevice()
         {
@@ -164,7 +164,7 @@ namespace SecureManagement.Tests
             Next(Statuses, a_status => a_status == MachineStatus.PermissionGranted);
         }
 
-        // Job 7: forced code request.
+        // Forced code request.
         [Fact]
         public void ForcedCodeRequestAsksTheControllerForACode()
         {
@@ -173,7 +173,7 @@ namespace SecureManagement.Tests
             Assert.Equal(new byte[] { 0, 0, 0, 1 }, Next(ControllerGot, a_message => true));
         }
 
-        // Job 8: server error.
+        // Server error.
         [Fact]
         public void ServerErrorMakesTheRequestGoAgain()
         {
@@ -186,7 +186,7 @@ namespace SecureManagement.Tests
             Assert.Equal(2, l_requests);
         }
 
-        // Job 9: dispose.
+        // Dispose.
         [Fact]
         public void DisposeEndsTheConnection()
         {
